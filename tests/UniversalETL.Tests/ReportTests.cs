@@ -1,0 +1,38 @@
+using System.IO;
+using Xunit;
+
+namespace UniversalETL.Tests
+{
+   public class ReportTests
+   {
+      [Fact]
+      public void RunMailsItsZippedLog()
+      {
+         using (EtlRun etl = new EtlRun())
+         {
+            Assert.Equal(0, etl.Run("skipdw", "skipolap"));
+
+            Assert.Single(etl.Mails);
+            EtlRun.Read(etl.Mails[0], out string body, out string name, out string log);
+            Assert.Contains("SqlDataMover.Run пропущена", body);
+            Assert.Contains("XMLABuilder.Run пропущена", body);
+            Assert.Equal("UniversalETL_success.zip", name);
+            Assert.Contains("UniversalETL.exe skipdw skipolap", log);
+            Assert.True(File.Exists(Path.Combine(etl.Folder, name)));
+            Assert.False(File.Exists(Path.Combine(etl.Folder, "UniversalETL_success.log")));
+         }
+      }
+
+      [Fact]
+      public void WrongSwitchLogsAndSendsNothing()
+      {
+         using (EtlRun etl = new EtlRun())
+         {
+            etl.Run("wrongswitch");
+
+            Assert.Empty(etl.Mails);
+            Assert.Contains("wrong parameters", etl.Log());
+         }
+      }
+   }
+}
