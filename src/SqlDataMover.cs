@@ -337,7 +337,7 @@ namespace UniversalETL
                             case ConnectionType.ctPostgreSQL:
                                 string df3 = YMDToStrPostgreSql(1, m, y);
                                 string df4 = YMDToStrPostgreSql(1, d.Month, d.Year);
-                                r = "select * from " + aStagingTableName + " where  (" + aStagingWhereColumn + " >= to_date('" + df3 + "') and " + aStagingWhereColumn + " < to_date('" + df4 + "') )" + (aDebugTopN > 0 ? (" limit " + aDebugTopN) : null);
+                                r = "select * from " + aStagingTableName + " where  (" + aStagingWhereColumn + " >= to_date('" + df3 + "', 'YYYY-MM-DD') and " + aStagingWhereColumn + " < to_date('" + df4 + "', 'YYYY-MM-DD') )" + (aDebugTopN > 0 ? (" limit " + aDebugTopN) : null);
                                 break;
                             default:
                                 throw new NotImplementedException("SelectFromStagingTable failed: " + aConnType + " is not yet supported");
