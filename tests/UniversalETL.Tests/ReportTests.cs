@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace UniversalETL.Tests
@@ -32,6 +34,20 @@ namespace UniversalETL.Tests
 
             Assert.Empty(etl.Mails);
             Assert.Contains("wrong parameters", etl.Log());
+         }
+      }
+
+      [Fact]
+      public void UnreachableWarehouseFailsTheRunAndTheMailSaysSo()
+      {
+         using (EtlRun etl = new EtlRun(new Dictionary<string, string> { { "ConnStringTo", "Data Source=127.0.0.1,1;Initial Catalog=dw;User ID=etl;Password=etl" } }))
+         {
+            etl.Run("skipolap");
+
+            EtlRun.Read(etl.Mails.Single(), out string body, out string name, out string log);
+            Assert.Contains("подсоединиться к приемнику не удалось", body);
+            Assert.DoesNotContain("SqlDataMover.Run", body);
+            Assert.Equal("UniversalETL_failure.zip", name);
          }
       }
    }
