@@ -137,6 +137,12 @@ namespace Microsoft.AnalysisServices
    {
       [XmlAttribute] public DimensionType Type { get; set; }
       [XmlAttribute] public AnalysisState State { get; set; }
+
+      /// <summary>
+      /// the query processing reads, if any
+      /// </summary>
+      [XmlElement("QueryBinding", typeof(QueryBinding))]
+      public TabularBinding Source { get; set; }
    }
 
    public class Cube : NamedComponent

@@ -123,8 +123,9 @@ namespace Microsoft.AnalysisServices
             if (dimension == null)
                throw new InvalidOperationException("dimension " + dimensionID + " not found");
             CheckState(dimension, aType);
+            string read = Read(database, dimension.Source);
             dimension.State = AnalysisState.Processed;
-            return "processed";
+            return read;
          }
 
          Cube cube = database == null ? null : database.Cubes.FindByID(Child(aObject, "CubeID"));
@@ -134,10 +135,7 @@ namespace Microsoft.AnalysisServices
             throw new InvalidOperationException("object not found");
          CheckState(partition, aType);
 
-         string text = "processed";
-         QueryBinding query = partition.Source as QueryBinding;
-         if (query != null && aType == ProcessType.ProcessFull)
-            text = RowsCount(partition.DataSource.ConnectionString, query.QueryDefinition) + " rows read";
+         string text = aType == ProcessType.ProcessIndexes ? "indexes built" : Read(database, partition.Source);
          partition.State = AnalysisState.Processed;
          return text;
       }
@@ -148,16 +146,22 @@ namespace Microsoft.AnalysisServices
             throw new InvalidOperationException(aType + " needs a processed object");
       }
 
-      private static int RowsCount(string aConnectionString, string aQuery)
+      /// <summary>
+      /// runs a query binding on its data source and counts the rows
+      /// </summary>
+      private static string Read(Database aDatabase, TabularBinding aSource)
       {
-         using (SqlConnection connection = new SqlConnection(aConnectionString))
+         QueryBinding query = aSource as QueryBinding;
+         if (query == null)
+            return "processed";
+         using (SqlConnection connection = new SqlConnection(aDatabase.DataSources.FindByID(query.DataSourceID).ConnectionString))
          {
             connection.Open();
             int count = 0;
-            using (SqlDataReader reader = new SqlCommand(aQuery, connection).ExecuteReader())
+            using (SqlDataReader reader = new SqlCommand(query.QueryDefinition, connection).ExecuteReader())
                while (reader.Read())
                   count++;
-            return count;
+            return count + " rows read";
          }
       }
    }

@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using log4net;
+using log4net.Appender;
+using log4net.Config;
 using Npgsql;
 using Xunit;
 
@@ -22,12 +25,27 @@ namespace UniversalETL.Tests
       /// </summary>
       public static readonly string ConnStringStagingSqlServer = ConnStringTo.Replace("Initial Catalog=dw", "Initial Catalog=staging");
       public static readonly ILog Log = LogManager.GetLogger("tests");
+      private static readonly MemoryAppender _logged = new MemoryAppender();
+
+      static Warehouse()
+      {
+         BasicConfigurator.Configure(_logged);
+      }
 
       protected Warehouse()
       {
+         _logged.Clear();
          Sql("staging", "drop schema public cascade; create schema public");
          Sql("dw", "drop schema public cascade; create schema public; "
             + File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "SqlServer", "warehouse.sql")));
+      }
+
+      /// <summary>
+      /// what the test has logged so far, a line a message
+      /// </summary>
+      public static string Logged()
+      {
+         return string.Join("\n", _logged.GetEvents().Select(x => x.RenderedMessage));
       }
 
       public static void Sql(string aDatabase, string aSql)
