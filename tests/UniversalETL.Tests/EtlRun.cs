@@ -3,12 +3,12 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Text;
-using System.Xml.Linq;
-using ICSharpCode.SharpZipLib.Zip;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
+using System.Xml.Linq;
+using ICSharpCode.SharpZipLib.Zip;
 
 namespace UniversalETL.Tests
 {
