@@ -9,11 +9,11 @@ using System.Xml.Serialization;
 
 namespace Microsoft.AnalysisServices
 {
-   public enum AnalysisState { Unprocessed, PartiallyProcessed, Processed }
+   public enum AnalysisState { Unprocessed, Processed }
 
    public enum ProcessType { ProcessFull, ProcessUpdate, ProcessIndexes }
 
-   public enum UpdateOptions { Default, ExpandFull }
+   public enum UpdateOptions { ExpandFull }
 
    public enum DimensionType { Regular, Time }
 
