@@ -8,7 +8,7 @@ using Xunit;
 
 namespace UniversalETL.Tests
 {
-   public class OlapTests : Warehouse, IDisposable
+   public class OlapTests : Warehouse
    {
       private const string Template = "<Partition ID=\"template\" Name=\"template\" State=\"Processed\"><QueryBinding DataSourceID=\"DW\"><QueryDefinition>select * from sales where 1=0</QueryDefinition></QueryBinding></Partition>";
       private readonly string _file = Path.Combine(Path.GetTempPath(), "olap-" + Guid.NewGuid().ToString("N") + ".xml");
@@ -23,9 +23,10 @@ namespace UniversalETL.Tests
             + "insert into service_Stat values ('run', 'Sales', '202401'), ('run', 'Products', null)");
       }
 
-      public void Dispose()
+      public override void Dispose()
       {
          File.Delete(_file);
+         base.Dispose();
       }
 
       private string ConnStringOLAP

@@ -13,10 +13,10 @@ using Xunit;
 namespace UniversalETL.Tests
 {
    /// <summary>
-   /// The PostgreSQL databases behind the running stand-ins (stubs/start), made empty for each test:
-   /// staging with no tables, the warehouse with only its schema.
+   /// The PostgreSQL databases behind the running stand-ins (stubs/start), made empty before and
+   /// after each test, as the start makes them: staging with no tables, the warehouse with only its schema.
    /// </summary>
-   public abstract class Warehouse
+   public abstract class Warehouse : IDisposable
    {
       public static readonly string ConnStringTo = EtlRun.Setting("ConnStringTo");
       public static readonly string ConnStringStaging = EtlRun.Setting("ConnStringFrom");
@@ -35,6 +35,16 @@ namespace UniversalETL.Tests
       protected Warehouse()
       {
          _logged.Clear();
+         Empty();
+      }
+
+      public virtual void Dispose()
+      {
+         Empty();
+      }
+
+      private static void Empty()
+      {
          Sql("staging", "drop schema public cascade; create schema public");
          Sql("dw", "drop schema public cascade; create schema public; "
             + File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "SqlServer", "warehouse.sql")));
