@@ -20,14 +20,13 @@ namespace SqlServerStandIn
       public byte Type;
       public int Length;   // bytes; 0xFFFF is nvarchar(max)
       public byte Precision, Scale;
-      public string PgType;
 
       /// <summary>
       /// the TDS type that carries a PostgreSQL column of this type
       /// </summary>
       public static Column FromPg(string aName, string aPgType, int? aPrecision, int? aScale, int? aSize)
       {
-         Column c = new Column { Name = aName, PgType = aPgType };
+         Column c = new Column { Name = aName };
          switch (aPgType)
          {
             case "smallint": c.Type = INTN; c.Length = 2; break;
