@@ -117,6 +117,13 @@ namespace UniversalETL
             else
                throw;
          }
+         finally
+         {
+            // Mono's MailMessage.Dispose leaves the attachments open, so they are disposed first.
+            message.Attachments.Dispose();
+            message.Dispose();
+            mailClient.Dispose();
+         }
       }
 
       public static bool EmailsValidate(string aEmails)

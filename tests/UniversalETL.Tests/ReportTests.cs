@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Mail;
 using Xunit;
 
 namespace UniversalETL.Tests
@@ -23,6 +24,17 @@ namespace UniversalETL.Tests
             Assert.True(File.Exists(Path.Combine(etl.Folder, name)));
             Assert.False(File.Exists(Path.Combine(etl.Folder, "UniversalETL_success.log")));
          }
+      }
+
+      [Fact]
+      public void FailedSendReleasesTheAttachment()
+      {
+         string file = Path.GetTempFileName();
+
+         Assert.Throws<SmtpException>(() => EmailSender.Send("etl@example.com", "report@example.com", "ошибка", "", "127.0.0.1", 1, null, null, null, null, file));
+
+         File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+         File.Delete(file);
       }
 
       [Fact]
