@@ -559,7 +559,7 @@ namespace UniversalETL
                                         _log.Info(processingtype.ToString() + " " + partition.Name + " - секция не в списке partitionsThatNeedProcessing");
 
                                         if (measuregroup.Partitions.Count == 1 || string.IsNullOrEmpty(aFilterPartition) || partition.Name.IndexOf(aFilterPartition) >= 0)
-                                            taskList.Add(new ProcessingTask(processingtype, database.ID, database.Name, cube.ID, cube.Name, measuregroup.ID, measuregroup.Name, partition.ID, partition.Name, false, partition.Name.Substring(partition.Name.Length - 6)));
+                                            taskList.Add(new ProcessingTask(processingtype, database.ID, database.Name, cube.ID, cube.Name, measuregroup.ID, measuregroup.Name, partition.ID, partition.Name, false, _regexYYYYMM.IsMatch(partition.Name) ? partition.Name.Substring(partition.Name.Length - 6) : null));
                                     }
                                 }
                                 else
@@ -670,22 +670,30 @@ namespace UniversalETL
             }
             finally
             {
-                // This runs in finally, so the after-event script also runs after an exception. If
-                // connTo never opened, this call throws and hides the original exception.
-                if (!result) EventOnDbRun("EVENT_AFTER_SUCCESSFUL_PROCESSING", connTo, aCommandTimeout);
-                else EventOnDbRun("EVENT_AFTER_FAILED_PROCESSING", connTo, aCommandTimeout);
-
-                // service_Stat is cleared only after a successful run, so tables that changed in a
-                // failed run are picked up again next time.
-                if (!result)
+                try
                 {
-                    SqlCommand cmdService_StatTruncate = new SqlCommand("exec sprStatTruncate", connTo);
-                    cmdService_StatTruncate.ExecuteNonQuery();
-                }
+                    // This runs in finally, so the after-event script also runs after an
+                    // exception, but only when connTo opened.
+                    if (connTo.State == ConnectionState.Open)
+                    {
+                        if (!result) EventOnDbRun("EVENT_AFTER_SUCCESSFUL_PROCESSING", connTo, aCommandTimeout);
+                        else EventOnDbRun("EVENT_AFTER_FAILED_PROCESSING", connTo, aCommandTimeout);
 
-                connTo.Close();
-                server.Disconnect();
-                _log.Info("XMLABuilder.Run закончилось;  длительность: " + (DateTime.Now - dtStart).ToString());
+                        // service_Stat is cleared only after a successful run, so tables that
+                        // changed in a failed run are picked up again next time.
+                        if (!result)
+                        {
+                            SqlCommand cmdService_StatTruncate = new SqlCommand("exec sprStatTruncate", connTo);
+                            cmdService_StatTruncate.ExecuteNonQuery();
+                        }
+                    }
+                }
+                finally
+                {
+                    connTo.Close();
+                    server.Disconnect();
+                    _log.Info("XMLABuilder.Run закончилось;  длительность: " + (DateTime.Now - dtStart).ToString());
+                }
             }
 
             // The local flag means "an error happened", so the public result is its inverse: Run

@@ -158,6 +158,14 @@ namespace UniversalETL.Tests
          Assert.Equal(2, Rows("dw", "select * from service_Stat").Count);
       }
 
+      [Fact]
+      public void UnreachableWarehouseFailsTheRunWithItsOwnError()
+      {
+         Assert.False(XMLABuilder.Run(Log, "Data Source=127.0.0.1,1;Initial Catalog=dw;User ID=etl;Password=etl;Connect Timeout=1", ConnStringOLAP, 0, 4, false, false, null, false));
+
+         Assert.Contains("XMLABuilder.Run закончилось", Logged());
+      }
+
       [Theory]
       [InlineData(1, false, null, 5)]
       [InlineData(0, false, null, 1)]
