@@ -417,7 +417,7 @@ namespace UniversalETL
                 // SqlBulkCopy runs, because bulk copy does not create tables.
                 string vCommandText2 = "exec sprCreateTable '" + vDWTableName + "', '" + vCommandText + "'";
                 _log.Info(vCommandText2);
-                IDbCommand vCommand = CommandCreate(ConnectionType.ctSqlServer, _commandTimeoutFrom, vCommandText2, vConnDW);
+                IDbCommand vCommand = CommandCreate(ConnectionType.ctSqlServer, _commandTimeoutTo, vCommandText2, vConnDW);
                 vCommand.ExecuteNonQuery();
                 _log.Info("таблица " + vCommandText + " создана");
 
@@ -641,13 +641,20 @@ namespace UniversalETL
             }
             finally
             {
-                if (!aSkipEvents) // events may be skipped
+                try
                 {
-                    // Success or failure events run even after an exception, but if a service
-                    // connection never opened, the call fails inside finally and the exception
-                    // leaves Run.
-                    EventOnDbRun(_wereErrors ? "EVENT_AFTER_FAILED_MOVE_TO_DW" : "EVENT_AFTER_SUCCESSFUL_MOVE_TO_DW", vConnServiceFrom, _commandTimeoutFrom, vConnServiceTo, false); // run on source
-                    EventOnDbRun(_wereErrors ? "DWEVENT_AFTER_FAILED_MOVE_TO_DW" : "DWEVENT_AFTER_SUCCESSFUL_MOVE_TO_DW", vConnServiceFrom, _commandTimeoutFrom, vConnServiceTo, true); // run on dw
+                    if (!aSkipEvents) // events may be skipped
+                    {
+                        // Success or failure events run even after an exception; if one fails, or a
+                        // service connection never opened, the error is logged and the run fails.
+                        EventOnDbRun(_wereErrors ? "EVENT_AFTER_FAILED_MOVE_TO_DW" : "EVENT_AFTER_SUCCESSFUL_MOVE_TO_DW", vConnServiceFrom, _commandTimeoutFrom, vConnServiceTo, false); // run on source
+                        EventOnDbRun(_wereErrors ? "DWEVENT_AFTER_FAILED_MOVE_TO_DW" : "DWEVENT_AFTER_SUCCESSFUL_MOVE_TO_DW", vConnServiceFrom, _commandTimeoutFrom, vConnServiceTo, true); // run on dw
+                    }
+                }
+                catch (Exception e)
+                {
+                    _wereErrors = true;
+                    _log.Fatal("непредвиденное исключение в SqlDataMover.Run()", e);
                 }
                 if (vConnServiceTo != null)
                     vConnServiceTo.Close();
